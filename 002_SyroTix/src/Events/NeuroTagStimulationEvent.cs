@@ -1,0 +1,9 @@
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace SyroTix.Events
+{
+    /// <summary> Stimulation value event </summary>
+    [System.Serializable]
+    public class NeuroTagStimulationEvent : UnityEvent<GameObject, float> { }
+}
