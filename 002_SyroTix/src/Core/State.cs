@@ -25,7 +25,7 @@ namespace SyroTix.Core
         /// <summary>
         /// Take an object from the pool.
         /// </summary>
-        public static State Spawn(State original)
+        public static State Spawn(State original = null)
         {
             return Pool.Spawn().Initialize(original);
         }

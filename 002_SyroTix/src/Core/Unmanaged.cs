@@ -207,12 +207,15 @@ namespace SyroTix.Core
         [AOT.MonoPInvokeCallback(typeof(LogMessageDelegate))]
         private static void LogMessage(string message)
         {
+            Debug.Log(message);
         }
         private static void LogWarning(string warning)
         {
+            Debug.LogWarning(warning);
         }
         private static void LogError(string error)
         {
+            Debug.LogError(error);
         }
 
         /// <summary>

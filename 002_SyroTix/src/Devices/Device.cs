@@ -1,5 +1,5 @@
 using SyroTix.Core;
-using SyroTix.Core.Worker;
+using static SyroTix.Core.Worker;
 using SyroTix.Events;
 using SyroTix.NeuroTags;
 using System;

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine.Events;
 using SyroTix.Devices;
-using SyroTix.Calibration.CalibrationResults;
+using static SyroTix.Calibration.CalibrationResults;
 
 namespace SyroTix.Events
 {

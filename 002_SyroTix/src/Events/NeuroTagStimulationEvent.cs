@@ -4,6 +4,6 @@ using UnityEngine.Events;
 namespace SyroTix.Events
 {
     /// <summary> Stimulation value event </summary>
-    [System.Serializable]
+    [global::System.Serializable]
     public class NeuroTagStimulationEvent : UnityEvent<GameObject, float> { }
 }
