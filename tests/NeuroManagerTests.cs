@@ -159,7 +159,7 @@ public class NeuroManagerTests : SceneTest
     }
 
     [Fact]
-    public void PauseStopsNewSnapshotsAndResumeBringsThemBack()
+    public void PauseStopsNewSnapshotsResumeBringsThemBackAndDestroyStops()
     {
         StartConnected();
         Engine.Pause(true);
@@ -172,6 +172,11 @@ public class NeuroManagerTests : SceneTest
         Engine.Pause(false);
         Thread.Sleep(100);
         Assert.NotNull(Worker.GetLatestState());
+
+        UnityEngine.Object.Destroy(Manager.gameObject);
+        Assert.False(Worker.Ready || Worker.Paused);
+        Thread.Sleep(50);
+        Assert.Null(Worker.GetLatestState());
     }
 
     [Fact]

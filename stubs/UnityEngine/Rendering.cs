@@ -83,7 +83,6 @@ namespace UnityEngine
                 instanced = true;
                 return (Material[]) shared.Clone();
             }
-            set => shared = (Material[]) value.Clone();
         }
 
         public Material material
@@ -137,13 +136,13 @@ namespace UnityEngine
 
     public struct Resolution
     {
-        public int width, height, refreshRate;
+        public int refreshRate;
     }
 
     public static class Screen
     {
         public static int width = 1920, height = 1080;
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
+        public static Resolution currentResolution => new Resolution { refreshRate = 60 };
     }
 
     public static class Gizmos

@@ -41,12 +41,12 @@ namespace UnityEngine.UI
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
+    internal static class Namespace { }
 }
 
 namespace UnityEngine.Assertions
 {
-    public static class Assert { }
+    internal static class Namespace { }
 }
 
 namespace AOT
