@@ -112,6 +112,8 @@ public class NeuroManagerTests : SceneTest
         outOfView.onBecameActivated.AddListener(() => activated += 10);
         var blends = new HashSet<float>();
         var renderer = inView.GetComponent<Renderer>();
+        var inspectorCalls = 0;
+        inView.onStimulationStateUpdated.AddPersistentListener((go, state) => inspectorCalls++);
 
         Assert.True(RunUntil(() =>
         {
@@ -121,6 +123,7 @@ public class NeuroManagerTests : SceneTest
         }));
         Assert.True(inView.IsActive);
         Assert.Equal(1, activated);
+        Assert.Equal(0, inspectorCalls);
         Assert.Equal(new[] { 0f, 1f }, blends.OrderBy(b => b));
         Assert.False(outOfView.IsVisible);
         var target = NeuroManager.GetCurrentTarget(inView);
