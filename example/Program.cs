@@ -21,11 +21,6 @@ static class Program
 
         var centre = Tag("Centre cube", new Vector3(0, 0, 0));
         var side = Tag("Side cube", new Vector3(4, 0, 0));
-        var blends = 0;
-        centre.onStimulationStateUpdated.AddListener((go, state) =>
-        {
-            if (blends++ < 6) Console.WriteLine($"{go.name} _Blend {go.GetComponent<Renderer>().material.GetFloat("_Blend")}");
-        });
         centre.onTriggered.AddListener(() => Console.WriteLine("Centre cube triggered"));
         centre.onConfidenceChanged.AddListener(confidence => Console.WriteLine($"Centre cube confidence {confidence:F1}"));
 
@@ -72,6 +67,13 @@ static class Program
         calibration.onCalibrationOver.AddListener(() => Console.WriteLine("Calibration over"));
         calibration.onCalibrationResultsAvailable.AddListener((device, grade) => Console.WriteLine($"device {device.ID} calibration grade {grade}"));
 
+        // After the first frame, whose Start gave each tag its stimulation behaviour.
+        Engine.Frame();
+        var blends = 0;
+        centre.onStimulationStateUpdated.AddListener((go, state) =>
+        {
+            if (blends++ < 6) Console.WriteLine($"{go.name} stimulation {state}: _Blend {go.GetComponent<Renderer>().material.GetFloat("_Blend")}");
+        });
         Run(5);
         Console.WriteLine($"Arm after: position {arm.transform.localPosition}, rotation {arm.transform.localEulerAngles}");
         calibration.StartCalibration();
