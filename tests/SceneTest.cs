@@ -29,7 +29,7 @@ public abstract class SceneTest : IDisposable
     protected NeuroManager StartConnected()
     {
         StartManager();
-        Assert(RunUntil(() => Manager.ConnectedDevices.Count == 1), "device connected");
+        Xunit.Assert.True(RunUntil(() => Manager.ConnectedDevices.Count == 1), "device connected");
         return Manager;
     }
 
@@ -55,11 +55,6 @@ public abstract class SceneTest : IDisposable
     }
 
     protected static void Run(float seconds) => RunUntil(() => false, seconds);
-
-    static void Assert(bool condition, string what)
-    {
-        if (!condition) throw new Exception("timed out waiting for: " + what);
-    }
 
     public void Dispose() => Engine.Unload();
 }
