@@ -100,9 +100,9 @@ namespace SyroTix
                 UpdateTrackingRequests(TargetWhoChangeTracking.Dequeue());
 
             foreach (var device in ConnectedDevices.ToArray())
-                foreach (var tag in tags.Keys.ToArray())
-                    if (GetCurrentTarget(tag).IsValid)
-                        tag.UpdateTracking(players[device], device.GetTrackingResults(tag));
+                foreach (var tag in tags.ToArray())
+                    if (tag.Value.IsValid)
+                        tag.Key.UpdateTracking(players[device], device.GetTrackingResults(tag.Value));
         }
 
         private void OnApplicationPause(bool pauseStatus)
