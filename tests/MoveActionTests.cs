@@ -80,6 +80,13 @@ public class MoveActionTests : IDisposable
         Assert.Equal(new Vector3(3, 2, 0), arm.transform.localPosition);
         Assert.Equal(new Vector3(0, -10, 0), arm.transform.localEulerAngles);
         Assert.Equal(new[] { "next.in" }, next.triggers);
+
+        // With the object input left unconnected nothing moves, but the next action is triggered.
+        Controller.Instance.connections.RemoveAt(0);
+        move.Triggered("move.trigger");
+        Frames(1.2f);
+        Assert.Equal(new Vector3(3, 2, 0), arm.transform.localPosition);
+        Assert.Equal(new[] { "next.in", "next.in" }, next.triggers);
     }
 
     [Theory]

@@ -68,8 +68,9 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             lh += Time.deltaTime;
             yield return new WaitForEndOfFrame();
             // Unity's bool conversion is false for destroyed objects, so a lost reference is
-            // looked up again.
+            // looked up again. With no object to move, the time still runs and the output fires.
             if (!cachedGO) cachedGO = GetInputGO();
+            if (!cachedGO) continue;
             // Vector3.Lerp clamps t to [0,1], so the last frame's overshoot lands exactly on the
             // target. For example, with timeToMove 2 and lh 2.03, t is 1.
             cachedGO.transform.localPosition = Vector3.Lerp(originalPosition, targetPosition, lh / timeToMove);
@@ -94,8 +95,8 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
 
             // Both ',' and '.' become the culture's separator, so either can be typed. For
             // example, "1.5" becomes "1,5" where ',' is the separator.
-            ttmInput.text = ttmInput.text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            ttmInput.text = ttmInput.text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            ttmInput.text = ttmInput.text.Replace(',', provider.NumberDecimalSeparator[0]);
+            ttmInput.text = ttmInput.text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             var x = Convert.ToSingle(ttmInput.text, cul);
 
@@ -158,8 +159,8 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
 
             // Axes are parsed x, y, z. If y fails, x is already stored and the reset below shows
             // the new x.
-            posInputs[0].text = posInputs[0].text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            posInputs[0].text = posInputs[0].text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            posInputs[0].text = posInputs[0].text.Replace(',', provider.NumberDecimalSeparator[0]);
+            posInputs[0].text = posInputs[0].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             float x = Convert.ToSingle(posInputs[0].text, cul);
 
@@ -168,16 +169,16 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             posInputs[0].text = x.ToString("F1");
             targetPosition.x = x;
 
-            posInputs[1].text = posInputs[1].text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            posInputs[1].text = posInputs[1].text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            posInputs[1].text = posInputs[1].text.Replace(',', provider.NumberDecimalSeparator[0]);
+            posInputs[1].text = posInputs[1].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             x = Convert.ToSingle(posInputs[1].text, cul);
 
             posInputs[1].text = x.ToString("F1");
             targetPosition.y = x;
 
-            posInputs[2].text = posInputs[2].text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            posInputs[2].text = posInputs[2].text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            posInputs[2].text = posInputs[2].text.Replace(',', provider.NumberDecimalSeparator[0]);
+            posInputs[2].text = posInputs[2].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             x = Convert.ToSingle(posInputs[2].text, cul);
 
@@ -200,8 +201,8 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             var cul = CultureInfo.CurrentCulture;
             NumberFormatInfo provider = cul.NumberFormat;
 
-            rotInputs[0].text = rotInputs[0].text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            rotInputs[0].text = rotInputs[0].text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            rotInputs[0].text = rotInputs[0].text.Replace(',', provider.NumberDecimalSeparator[0]);
+            rotInputs[0].text = rotInputs[0].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             float x = Convert.ToSingle(rotInputs[0].text, cul);
 
@@ -209,16 +210,16 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             rotInputs[0].text = x.ToString("F0");
             targetRotation.x = x;
 
-            rotInputs[1].text = rotInputs[1].text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            rotInputs[1].text = rotInputs[1].text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            rotInputs[1].text = rotInputs[1].text.Replace(',', provider.NumberDecimalSeparator[0]);
+            rotInputs[1].text = rotInputs[1].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             x = Convert.ToSingle(rotInputs[1].text, cul);
 
             rotInputs[1].text = x.ToString("F0");
             targetRotation.y = x;
 
-            rotInputs[2].text = rotInputs[2].text.Replace(',', provider.CurrencyDecimalSeparator[0]);
-            rotInputs[2].text = rotInputs[2].text.Replace('.', provider.CurrencyDecimalSeparator[0]);
+            rotInputs[2].text = rotInputs[2].text.Replace(',', provider.NumberDecimalSeparator[0]);
+            rotInputs[2].text = rotInputs[2].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
             x = Convert.ToSingle(rotInputs[2].text, cul);
 
