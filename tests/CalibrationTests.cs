@@ -69,6 +69,8 @@ public class CalibrationTests : SceneTest
         calibration.onNeuroTagLoseCalibrationFocus.AddListener(lost.Add);
 
         calibration.StartCalibration();
+        // Called again while the first run prepares, it starts no second run.
+        calibration.StartCalibration();
         Assert.True(RunUntil(() => calibration.CalibrationResultsAvailable, 100));
         Assert.Equal(new[] { centre, side }, init);
         Assert.Equal(12, focus.Count);
@@ -133,6 +135,48 @@ public class CalibrationTests : SceneTest
         Assert.True(Manager.StimulationEnabled);
         Run(1);
         Assert.False(calibration.CalibrationResultsAvailable);
+    }
+
+    [Fact]
+    public void AnAbortAfterAFailedResultsFetchStopsTheNextCalibration()
+    {
+        StartConnected();
+        Calibration(TagCalibrationBehaviour.BehaviourType.Custom);
+        var resultsErrors = new List<string>();
+        calibration.onCalibrationResultsError.AddListener(resultsErrors.Add);
+        var aborted = EventFactory.Create((int)EventBase.EventFamily.BCI, (int)BCIEvent.BCIEventType.CALIBRATION_ABORTED);
+        var over = 0;
+        calibration.onCalibrationOver.AddListener(() => over++);
+        // A device connected after the start is never calibrated, so the results never come.
+        void CalibrateWithALateDevice()
+        {
+            var count = Manager.ConnectedDevices.Count;
+            calibration.StartCalibration();
+            Assert.True(RunUntil(() => calibration.IsCalibrating));
+            Worker.MainThread.TestAddDevice();
+            Assert.True(RunUntil(() => Manager.ConnectedDevices.Count == count + 1));
+        }
+        void AbortTheNextCalibration()
+        {
+            calibration.StartCalibration();
+            Assert.True(RunUntil(() => calibration.IsCalibrating));
+            Manager.onDeviceEvent.Invoke(1, aborted);
+            Assert.Equal("A voluntary action or an unknown error aborted calibration", Assert.Single(errors));
+            errors.Clear();
+            Assert.True(RunUntil(() => !calibration.IsCalibrating));
+        }
+
+        CalibrateWithALateDevice();
+        Assert.True(RunUntil(() => resultsErrors.Count == 1, 100));
+        Assert.StartsWith("Timeout", resultsErrors[0]);
+        AbortTheNextCalibration();
+
+        CalibrateWithALateDevice();
+        Assert.True(RunUntil(() => over == 2, 100));
+        Manager.onDeviceEvent.Invoke(1, aborted);
+        Assert.Equal(2, resultsErrors.Count);
+        AbortTheNextCalibration();
+        Assert.Equal(2, resultsErrors.Count);
     }
 
     [Fact]

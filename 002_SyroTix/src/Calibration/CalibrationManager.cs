@@ -108,7 +108,7 @@ namespace SyroTix.Calibration
         private NeuroTag currentlySupervisedNeuroTag = null;
 
         // The coroutine waiting for results. Null if the coroutine is not started yet, 
-        // and itself to null if results are available
+        // and set back to null when the results are available, time out or are aborted
         private Coroutine resultsFetchingCoroutine = null;
 
         // The coroutine in charge of the calibration. Null if the coroutine is not started yet.
@@ -386,6 +386,7 @@ namespace SyroTix.Calibration
                 if (currentTime >= timeout)
                 {
                     var message = "Timeout: Cannot get calibration results. One of the connected devices is blocked in a calibration/busy state.";
+                    resultsFetchingCoroutine = null;
                     onCalibrationResultsError.Invoke(message);
                     Debug.LogError(message);
                     yield break;
@@ -425,6 +426,7 @@ namespace SyroTix.Calibration
                     if (resultsFetchingCoroutine != null)
                     {
                         StopCoroutine(resultsFetchingCoroutine);
+                        resultsFetchingCoroutine = null;
                         onCalibrationResultsError.Invoke(bciEvent.ToString());
                     }
                     else
@@ -469,10 +471,10 @@ namespace SyroTix.Calibration
                 Debug.LogWarning("Could not start calibration. Please fill the list with the NeuroTags you want to use for the calibration.", this);
                 return;
             }
-            else if(IsCalibrating)
+            else if(IsCalibrating || neuroTags.Exists(tag => tag.IsUsedForCalibration))
             {
-                // Only the system's calibrating state is checked, so a second call during
-                // preparation, before the system reports calibrating, can start a parallel run.
+                // A run still preparing, before the system reports calibrating, has already
+                // flagged its tags; wrap-up releases them when the run ends.
                 Debug.LogWarning("Could not start calibration because it is already started.", this);
                 return;
             }
