@@ -17,6 +17,7 @@ public class EventFactoryTests
         Assert.Equal((BLEEvent.BLEEventType.NO_BLUETOOTH, EventBase.EventFamily.BLE, EventBase.EventSeverity.Error, true),
                      (ble.Value, ble.Family, ble.Severity, ble.IsError()));
         Assert.Equal("Bluetooth capabilities are yet to be proven", ble.ToString());
+        Assert.Equal("Error: Bluetooth capabilities are yet to be proven", $"Error: {(object)ble}");
 
         var ota = Assert.IsType<OTAEvent>(EventFactory.Create(1, -2147483636));
         Assert.Equal((OTAEvent.OTAEventType.DFU_MODE_BOOTED, EventBase.EventSeverity.Status, false), (ota.Value, ota.Severity, ota.IsError()));
@@ -63,6 +64,20 @@ public class StateTests : IDisposable
         state.Inflate();
         Assert.Equal(new TrackingResults(0.9f, true), state.tracking[Pair(1, 5)]);
         Assert.False(state.tracking.ContainsKey(Pair(1, 6)));
+
+        // An update still pending when its snapshot goes back to the pool goes back to its own
+        // pool, and is not merged into the snapshot that reuses that object.
+        update = Worker.TrackingUpdate.Create();
+        update.Data[0] = new Unmanaged.TrackingData { DeviceID = 1, TargetID = 5, Confidence = 0.5f, Hit = 1 };
+        update.size = 1;
+        var dropped = State.Spawn(state);
+        dropped.UpdateTracking(update);
+        dropped.Despawn();
+        var next = State.Spawn(state);
+        next.Inflate();
+        Assert.Equal(new TrackingResults(0.9f, true), next.tracking[Pair(1, 5)]);
+        next.Despawn();
+        Assert.Same(update, Worker.TrackingUpdate.Create());
     }
 
     [Fact]

@@ -250,9 +250,15 @@ namespace SyroTix.Core
         protected override void OnDespawn()
         {
             // Registered objects may be shared with a newer snapshot, so only unregistered ones
-            // are returned to their pool; the others are just dropped from the lists.
+            // are returned to their pool; the others are just dropped from the lists. Updates
+            // still pending are returned to their pools unmerged.
             Clear(unregisteredDevices);
             Clear(unregisteredTargets);
+            trackingUpdate?.Despawn(); trackingUpdate = null;
+            availabilityUpdate?.Despawn(); availabilityUpdate = null;
+            patternsUpdate?.Despawn(); patternsUpdate = null;
+            contactsUpdate?.Despawn(); contactsUpdate = null;
+            batteryUpdate?.Despawn(); batteryUpdate = null;
             connectedDevices.Clear();
             targets.Clear();
             tracking.Clear();

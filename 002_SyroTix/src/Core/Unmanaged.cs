@@ -201,7 +201,7 @@ namespace SyroTix.Core
         };
 
         /// <summary>
-        /// The attribute marks this method as a callback target for the native side, which is
+        /// The attribute marks these methods as callback targets for the native side, which is
         /// needed where code is compiled ahead of time.
         /// </summary>
         [AOT.MonoPInvokeCallback(typeof(LogMessageDelegate))]
@@ -209,10 +209,12 @@ namespace SyroTix.Core
         {
             Debug.Log(message);
         }
+        [AOT.MonoPInvokeCallback(typeof(LogMessageDelegate))]
         private static void LogWarning(string warning)
         {
             Debug.LogWarning(warning);
         }
+        [AOT.MonoPInvokeCallback(typeof(LogMessageDelegate))]
         private static void LogError(string error)
         {
             Debug.LogError(error);
@@ -225,8 +227,9 @@ namespace SyroTix.Core
         public static bool Initialize()
         {
             // The result is stored because GetAvailableSensors later sizes every sensor name
-            // buffer from its DeviceNameLength.
-            s_InitializationResult = Initialize(new InitializationParameters
+            // buffer from its DeviceNameLength. The parameters are stored too, so their delegates
+            // outlive the call while the native side keeps calling them.
+            s_InitializationResult = Initialize(s_InitializationParameters = new InitializationParameters
             {
                 LogMessage = LogMessage,
                 LogWarning = LogWarning,
@@ -260,6 +263,7 @@ namespace SyroTix.Core
         }
         
         static InitializationResult s_InitializationResult;
+        static InitializationParameters s_InitializationParameters;
         static SensorDescription[] s_SensorsBuffer;
 
         public static void Teardown()

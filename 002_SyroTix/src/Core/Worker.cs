@@ -827,7 +827,7 @@ namespace SyroTix.Core
                         // freed before returning.
                         for (var i = 0; i < targetsCount; i++)
                         {
-                            Marshal.WriteInt32(ptr, i, (int) TargetsId[i]);
+                            Marshal.WriteInt32(ptr, i * 4, (int) TargetsId[i]);
                         }
                     }
                     catch (Exception)
@@ -841,10 +841,10 @@ namespace SyroTix.Core
                     {
                         if (onComplete != null)
                         {
-                            // Native completion is sent to MainTasks and then attached to the
+                            // Native completion is sent to ManagedTasks and then attached to the
                             // working state, so the user handler runs when a snapshot is consumed
                             // on the main thread.
-                            onCompleteLocal = (int total, int maximum, int available) => MainTasks.Enqueue(
+                            onCompleteLocal = (int total, int maximum, int available) => ManagedTasks.Enqueue(
                                                   Task.Spawn(() =>
                                                   {
                                                       constructedState.AddAvailableCallback(
@@ -885,7 +885,7 @@ namespace SyroTix.Core
                     Action<uint> onAvailableLocal = null;
                     if (onAvailable != null)
                     {
-                        onAvailableLocal = (targetID) => MainTasks.Enqueue(Task.Spawn(() =>
+                        onAvailableLocal = (targetID) => ManagedTasks.Enqueue(Task.Spawn(() =>
                         {
                             constructedState.AddAvailableCallback(
                                 () => onAvailable(new Target {ID = targetID}));
@@ -896,7 +896,7 @@ namespace SyroTix.Core
                         null;
                     if (onComplete != null)
                     {
-                        onCompleteLocal = (int total, int maximum, int available) => MainTasks.Enqueue(
+                        onCompleteLocal = (int total, int maximum, int available) => ManagedTasks.Enqueue(
                                               Task.Spawn(() =>
                                               {
                                                   constructedState.AddAvailableCallback(
@@ -960,9 +960,9 @@ namespace SyroTix.Core
                     return false;
                 if (!UnmanagedTasks.Enqueue(Task.Spawn(() =>
                 {
-                    // The state is toggled only after native code accepted the change.
+                    // The state is set only after native code accepted the change.
                     if (Unmanaged.SetSupervised(target.ID, supervised, timestampMs))
-                        ManagedTasks.Enqueue(Task.Spawn(() => { constructedState.ToggleSupervised(); }));
+                        ManagedTasks.Enqueue(Task.Spawn(() => { constructedState.supervised = supervised; }));
                 })))
                 {
                     return false;
