@@ -8,6 +8,7 @@ using SyroTix.Core;
 using SyroTix.Core.Event;
 using SyroTix.Devices;
 using SyroTix.NeuroTags;
+using SyroTix.NeuroTags.Stimulation;
 using UnityEngine;
 using Xunit;
 
@@ -132,6 +133,27 @@ public class NeuroManagerTests : SceneTest
         Assert.False(inView.IsActive);
         Assert.True(RunUntil(() => !target.IsValid));
         Assert.False(NeuroManager.GetCurrentTarget(inView).IsValid);
+    }
+
+    /// <summary>A custom stimulation behaviour that drives the materials of its own shader.</summary>
+    class OwnShaderStimulation : StimulationBehaviour
+    {
+        public OwnShaderStimulation(NeuroTag tag) : base(tag) { }
+        protected override string[] GetShaderNames() => new[] { "Own/Stimulation" };
+        public override void UpdateStimulation(GameObject target, float stimulationValue) { }
+    }
+
+    [Fact]
+    public void EveryStimulationMaterialOfARendererBlinksBesideACustomBehaviour()
+    {
+        StartManager();
+        var custom = Tag(new Vector3(0, 0, -20), new { stimulationUpdateBehaviourType = StimulationBehaviour.BehaviourType.Custom });
+        custom.SetStimulationBehaviour(new OwnShaderStimulation(custom));
+        var cube = new GameObject("Cube");
+        var shader = Shader.Find("SyroTix/Stimulation");
+        var renderer = cube.AddComponent<Renderer>(new { shared = new[] { new Material(shader), new Material(shader) } });
+        cube.AddComponent<NeuroTag>();
+        Assert.True(RunUntil(() => renderer.materials.All(m => m.GetFloat("_Blend") == 1)));
     }
 
     [Fact]

@@ -29,14 +29,14 @@ namespace SyroTix {
 			int node = firstFree;
 			firstFree = freeList[node];
 
-			// -1 marks the slot as taken; Dealloc checks for it.
-			freeList[node] = -1;
+			// -2 marks the slot as taken (-1 ends the free chain); Dealloc checks for it.
+			freeList[node] = -2;
 
 			return node;
 		}
 
 		public void Dealloc(int node) {
-			if (freeList[node] != -1) {
+			if (freeList[node] != -2) {
 				Debug.LogError("Trying to free node " + node + ", but it's not allocated");
 				return;
 			}

@@ -84,11 +84,10 @@ namespace SyroTix.Core.Event
         /// String representation of event.
         /// </summary>
         /// <returns>String representation of event.</returns>
-        public virtual new string ToString()
+        public override string ToString()
         {
-            // "new" hides object.ToString instead of overriding it. Through an object reference,
-            // or in string interpolation, the table message does not appear; only a call through
-            // EventBase or the subclass reaches it.
+            // Overrides object.ToString, so the table message also appears through an object
+            // reference and in string interpolation.
             return "";
         }
     }

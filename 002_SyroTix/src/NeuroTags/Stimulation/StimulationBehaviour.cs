@@ -43,8 +43,8 @@ namespace SyroTix.NeuroTags.Stimulation
             // Subscribes before the materials are set up; Dispose removes this listener.
             neuroTag.onStimulationStateUpdated.AddListener(this.UpdateStimulation);
             
-            shadersNames = GetShaderNames();
-            syroTixShaders = FindUsableShaders();
+            // A subclass's names are kept to this behaviour; the shared list stays as it is.
+            syroTixShaders = FindUsableShaders(GetShaderNames());
             // With no shader found, targetMaterials stays null and UpdateStimulation does nothing.
             if (syroTixShaders.Count > 0)
             {
@@ -52,7 +52,7 @@ namespace SyroTix.NeuroTags.Stimulation
             }
         }
 
-        private List<Shader> FindUsableShaders()
+        private List<Shader> FindUsableShaders(string[] shadersNames)
         {
             List<Shader> shaders = new List<Shader>();
             for (int i = 0; i < shadersNames.Length; i++)
@@ -104,10 +104,11 @@ namespace SyroTix.NeuroTags.Stimulation
                 else
                 {
                     // Reading renderer.materials returns instanced copies, so the materials
-                    // collected here belong to this renderer.
+                    // collected here belong to this renderer. The first slot is copied once,
+                    // before any is collected.
                     for (int j = 0; j < renderer.materials.Length; j++)
                     {
-                        renderer.material = new Material(renderer.material);
+                        if (j == 0) renderer.material = new Material(renderer.material);
                         sourceMaterials.Add(renderer.materials[j]);
                     }
                 }
