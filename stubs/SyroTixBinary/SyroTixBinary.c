@@ -1,7 +1,7 @@
 /*
  * Stand-in for SyroTixBinary, the native library that drives the SyroTix headset. No headset and no
  * Bluetooth exist here, so this is a plain simulated headset: every answer is computed from what the
- * program sent it. Layouts follow 002_SyroTix/src/Core/Unmanaged.cs field for field. Every call but
+ * program sent it. Layouts follow src/SyroTix/Core/Unmanaged.cs field for field. Every call but
  * Initialize and GetTimeMs comes from the worker's unmanaged thread; callbacks are made from inside
  * those calls.
  */
