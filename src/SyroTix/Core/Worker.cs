@@ -627,9 +627,9 @@ namespace SyroTix.Core
                     constructedState.UpdatePatterns(pattern);
 
                 // update contacts
-                ContactsUpdate track;
-                while ((track = ContactsUpdatesQueue.Dequeue()) != null)
-                    constructedState.UpdateContacts(track);
+                ContactsUpdate contacts;
+                while ((contacts = ContactsUpdatesQueue.Dequeue()) != null)
+                    constructedState.UpdateContacts(contacts);
 
 
                 // update battery levels
