@@ -21,7 +21,7 @@ namespace SyroTix.Core
         }
 
         #endregion
-        #region Nested type: Stim
+        #region Nested type: StimUpdate
 
         /// <summary>
         /// Pooled buffer of up to 50 stim entries. Only the first size entries are sent, and the
@@ -40,7 +40,7 @@ namespace SyroTix.Core
                 return Pool.Spawn();
             }
 
-            #region Managed
+            #region Pool
 
             static readonly Pool<StimUpdate> Pool = new Pool<StimUpdate>(StimDataPoolSize, p => new StimUpdate(p));
 
@@ -67,51 +67,51 @@ namespace SyroTix.Core
 
         #endregion
 
-        #region Nested type: Unmanaged
+        #region Nested type: UnmanagedThread
 
         public static class UnmanagedThread
         {
-            #region Nested type: DeviceStateUpdate
+            #region Nested type: DeviceStateUpdateDelegate
 
             public delegate void DeviceStateUpdateDelegate(uint ID, uint state);
 
             #endregion
-            #region Nested type: OnCalibrationEnd
+            #region Nested type: OnCalibrationEndDelegate
 
             public delegate void OnCalibrationEndDelegate(uint deviceID, float accuracy, float spm);
 
             #endregion
-            #region Nested type: OnEvent
+            #region Nested type: OnScanFinishedEventDelegate
 
             public delegate bool OnScanFinishedEventDelegate(NmEvent e);
 
             #endregion
-            #region Nested type: OnSensorEvent
+            #region Nested type: OnSensorEventDelegate
 
             public delegate bool OnSensorEventDelegate(int id, NmEvent e);
 
             #endregion
-            #region Nested type: OnStatusEvent
+            #region Nested type: OnStatusEventDelegate
 
             public delegate bool OnStatusEventDelegate(NmEvent e);
 
             #endregion
-            #region Nested type: RegisterDevice
+            #region Nested type: RegisterDeviceDelegate
 
             public delegate void RegisterDeviceDelegate(uint ID);
 
             #endregion
-            #region Nested type: RegisterTarget
+            #region Nested type: RegisterTargetDelegate
 
             public delegate void RegisterTargetDelegate(uint ID);
 
             #endregion
-            #region Nested type: UnregisterDevice
+            #region Nested type: UnregisterDeviceDelegate
 
             public delegate void UnregisterDeviceDelegate(uint ID);
 
             #endregion
-            #region Nested type: UnregisterTarget
+            #region Nested type: UnregisterTargetDelegate
 
             public delegate void UnregisterTargetDelegate(uint ID);
 
@@ -223,7 +223,7 @@ namespace SyroTix.Core
 
         #region Managed
 
-        #region Nested type: Availability
+        #region Nested type: AvailabilityUpdate
 
         /// <summary>
         /// Pooled buffer for one availability reading, up to 16 devices. Only the first size
@@ -250,7 +250,7 @@ namespace SyroTix.Core
         }
 
         #endregion
-        #region Nested type: TrackingData
+        #region Nested type: TrackingUpdate
 
         public class TrackingUpdate : PoolItem
         {
@@ -277,7 +277,7 @@ namespace SyroTix.Core
         }
 
         #endregion
-        #region Nested type: PatternsData
+        #region Nested type: PatternsUpdate
 
         public class PatternsUpdate : PoolItem
         {
@@ -765,7 +765,7 @@ namespace SyroTix.Core
 
         #endregion
 
-        #region Nested type: API
+        #region Nested type: MainThread
 
         public static class MainThread
         {
