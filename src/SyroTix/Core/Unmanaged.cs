@@ -53,7 +53,7 @@ namespace SyroTix.Core
         public static extern void RequestTargets(uint additionalTargets, Target.TargetRequestCompleteHandler onComplete = null, Action<uint> onAvailable = null);
 
         [DllImport(DllName)]
-        public static extern void FreeTargets(uint[] targetID, uint lenght, Target.TargetRequestCompleteHandler onComplete = null);
+        public static extern void FreeTargets(uint[] targetIDs, uint length, Target.TargetRequestCompleteHandler onComplete = null);
 
         [DllImport(DllName)]
         [return: MarshalAs(UnmanagedType.I1)]
