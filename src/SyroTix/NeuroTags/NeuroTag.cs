@@ -144,12 +144,12 @@ namespace SyroTix.NeuroTags
                     if (value)
                     {
                         isActive = true;
-                        OnRegistered();
+                        OnActivated();
                     }
                     else
                     {
                         isActive = false;
-                        OnUnregistered();
+                        OnDeactivated();
                     }
                 }
             }
@@ -367,7 +367,7 @@ namespace SyroTix.NeuroTags
             }
         }
 
-        private void OnRegistered()
+        private void OnActivated()
         {
             onBecameActivated.Invoke();
         }
@@ -375,7 +375,7 @@ namespace SyroTix.NeuroTags
         /// Shaders and listeners get zero stimulation and zero confidence before deactivation is
         /// announced.
         /// </summary>
-        private void OnUnregistered()
+        private void OnDeactivated()
         {
             StimState = 0.0f;
             onStimulationStateUpdated.Invoke(gameObject, 0.0f);
