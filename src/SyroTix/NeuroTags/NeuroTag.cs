@@ -15,7 +15,7 @@ namespace SyroTix.NeuroTags
     [DisallowMultipleComponent]
     public class NeuroTag : MonoBehaviour
     {
-        #region varaibles
+        #region Variables
         /// information for screen rendering
         private NeuroTagRendererData[] neuroTagRenderers;
 
@@ -583,7 +583,7 @@ namespace SyroTix.NeuroTags
             Camera cam = NeuroManager.Instance.TrackingCamera;
             Vector2 screenPoint = cam.WorldToScreenPoint(world);
             // Screen y runs from the bottom; this flips it to top-down GUI coordinates.
-            screenPoint.y = (float)cam.pixelHeight - screenPoint.y;
+            screenPoint.y = cam.pixelHeight - screenPoint.y;
             return screenPoint;
         }
 
