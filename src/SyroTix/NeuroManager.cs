@@ -51,7 +51,7 @@ namespace SyroTix
         public ScanFinishedEvent onScanFinished => State.onScanFinished;
 
         /// <summary> NeuroTags whose tracking is checked again on the next frame. </summary>
-        internal static readonly Queue<NeuroTag> TargetWhoChangeTracking = new Queue<NeuroTag>();
+        internal static readonly Queue<NeuroTag> TagsWithChangedTracking = new Queue<NeuroTag>();
 
         /// <summary> The player index (0 to 7) of each connected device. </summary>
         internal readonly Dictionary<Device, int> players = new Dictionary<Device, int>();
@@ -96,8 +96,8 @@ namespace SyroTix
             SendStimulation();
             System.PatternIndex++;
 
-            for (int n = TargetWhoChangeTracking.Count; n > 0; n--)
-                UpdateTrackingRequests(TargetWhoChangeTracking.Dequeue());
+            for (int n = TagsWithChangedTracking.Count; n > 0; n--)
+                UpdateTrackingRequests(TagsWithChangedTracking.Dequeue());
 
             foreach (var device in ConnectedDevices.ToArray())
                 foreach (var tag in tags.ToArray())
@@ -119,7 +119,7 @@ namespace SyroTix
             State.onGlobalStatusEvent.RemoveListener(LogStatus);
             Worker.Stop();
             System.SetState(null);
-            TargetWhoChangeTracking.Clear();
+            TagsWithChangedTracking.Clear();
             if (Instance == this)
                 Instance = null;
         }
@@ -169,7 +169,7 @@ namespace SyroTix
             if (tags.TryGetValue(tag, out current) && current.ID == 0)
             {
                 tags[tag] = target;
-                TargetWhoChangeTracking.Enqueue(tag);
+                TagsWithChangedTracking.Enqueue(tag);
             }
             else
             {
@@ -195,7 +195,7 @@ namespace SyroTix
                 sent = trackable ? device.Track(target) : device.Untrack(target);
             }
             if (!sent)
-                TargetWhoChangeTracking.Enqueue(tag);
+                TagsWithChangedTracking.Enqueue(tag);
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace SyroTix
             ConnectedDevices.Add(device);
             players[device] = playerHandles.Alloc();
             foreach (var tag in tags.Keys)
-                TargetWhoChangeTracking.Enqueue(tag);
+                TagsWithChangedTracking.Enqueue(tag);
             onDeviceConnected.Invoke(device);
         }
 

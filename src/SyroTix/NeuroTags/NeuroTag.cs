@@ -181,7 +181,7 @@ namespace SyroTix.NeuroTags
             {
                 trackableByPlayers = value;
                 // Queued for NeuroManager to act on; the change is not applied here.
-                NeuroManager.TargetWhoChangeTracking.Enqueue(this);
+                NeuroManager.TagsWithChangedTracking.Enqueue(this);
             }
         }
         
