@@ -55,7 +55,7 @@ namespace SyroTix.Core.Event
             /// <summary>
             /// Calibration has been launched
             /// </summary>
-            CALIBRATION_STARTED = -2147483648,
+            CALIBRATION_STARTED = int.MinValue,
 
             /// <summary>
             /// Calibration is active

@@ -53,7 +53,7 @@ namespace SyroTix.Core.Event
             /// <summary>
             /// connected
             /// </summary>
-            CONNECTED = -2147483648,
+            CONNECTED = int.MinValue,
 
             /// <summary>
             /// disconnected

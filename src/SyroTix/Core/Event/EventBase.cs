@@ -19,7 +19,7 @@ namespace SyroTix.Core.Event
             /// </summary>
             OK,
             END_ERROR,
-            END_NO_ERROR = -2147483648,
+            END_NO_ERROR = int.MinValue,
         }
 
         /// <summary>

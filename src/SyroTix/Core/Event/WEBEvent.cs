@@ -50,7 +50,7 @@ namespace SyroTix.Core.Event
             /// <summary>
             /// Connected to web server
             /// </summary>
-            CONNECTED = -2147483648,
+            CONNECTED = int.MinValue,
 
             /// <summary>
             /// Not connected to internet
