@@ -60,21 +60,21 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
 
     private IEnumerator LerpPos()
     {
-        float lh = 0;
+        float elapsed = 0;
         // If timeToMove is zero or negative the loop never runs, and the output fires at once with
         // the object unmoved.
-        while (lh < timeToMove)
+        while (elapsed < timeToMove)
         {
-            lh += Time.deltaTime;
+            elapsed += Time.deltaTime;
             yield return new WaitForEndOfFrame();
             // Unity's bool conversion is false for destroyed objects, so a lost reference is
             // looked up again. With no object to move, the time still runs and the output fires.
             if (!cachedGO) cachedGO = GetInputGO();
             if (!cachedGO) continue;
             // Vector3.Lerp clamps t to [0,1], so the last frame's overshoot lands exactly on the
-            // target. For example, with timeToMove 2 and lh 2.03, t is 1.
-            cachedGO.transform.localPosition = Vector3.Lerp(originalPosition, targetPosition, lh / timeToMove);
-            cachedGO.transform.localEulerAngles = Vector3.Lerp(Macro.ClampAngle(originalRotation), Macro.ClampAngle(targetRotation), lh / timeToMove);
+            // target. For example, with timeToMove 2 and elapsed 2.03, t is 1.
+            cachedGO.transform.localPosition = Vector3.Lerp(originalPosition, targetPosition, elapsed / timeToMove);
+            cachedGO.transform.localEulerAngles = Vector3.Lerp(Macro.ClampAngle(originalRotation), Macro.ClampAngle(targetRotation), elapsed / timeToMove);
         }
 
         // Fires only after the full duration has elapsed.
