@@ -98,13 +98,13 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             ttmInput.text = ttmInput.text.Replace(',', provider.NumberDecimalSeparator[0]);
             ttmInput.text = ttmInput.text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            var x = Convert.ToSingle(ttmInput.text, cul);
+            var parsed = Convert.ToSingle(ttmInput.text, cul);
 
             // Only the display is rounded. For example, 1.234 shows "1.23" while timeToMove keeps
             // 1.234.
-            ttmInput.text = x.ToString("F2");
+            ttmInput.text = parsed.ToString("F2");
 
-            timeToMove = x;
+            timeToMove = parsed;
         }
         catch (Exception)
         {
@@ -162,28 +162,28 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             posInputs[0].text = posInputs[0].text.Replace(',', provider.NumberDecimalSeparator[0]);
             posInputs[0].text = posInputs[0].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            float x = Convert.ToSingle(posInputs[0].text, cul);
+            float parsed = Convert.ToSingle(posInputs[0].text, cul);
 
             // Display rounds to one decimal, but the stored value is unrounded. For example, 1.26
             // shows "1.3".
-            posInputs[0].text = x.ToString("F1");
-            targetPosition.x = x;
+            posInputs[0].text = parsed.ToString("F1");
+            targetPosition.x = parsed;
 
             posInputs[1].text = posInputs[1].text.Replace(',', provider.NumberDecimalSeparator[0]);
             posInputs[1].text = posInputs[1].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            x = Convert.ToSingle(posInputs[1].text, cul);
+            parsed = Convert.ToSingle(posInputs[1].text, cul);
 
-            posInputs[1].text = x.ToString("F1");
-            targetPosition.y = x;
+            posInputs[1].text = parsed.ToString("F1");
+            targetPosition.y = parsed;
 
             posInputs[2].text = posInputs[2].text.Replace(',', provider.NumberDecimalSeparator[0]);
             posInputs[2].text = posInputs[2].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            x = Convert.ToSingle(posInputs[2].text, cul);
+            parsed = Convert.ToSingle(posInputs[2].text, cul);
 
-            posInputs[2].text = x.ToString("F1");
-            targetPosition.z = x;
+            posInputs[2].text = parsed.ToString("F1");
+            targetPosition.z = parsed;
         }
         catch (Exception)
         {
@@ -204,27 +204,27 @@ public class MoveAction : ActionObject, System.Runtime.Serialization.ISerializab
             rotInputs[0].text = rotInputs[0].text.Replace(',', provider.NumberDecimalSeparator[0]);
             rotInputs[0].text = rotInputs[0].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            float x = Convert.ToSingle(rotInputs[0].text, cul);
+            float parsed = Convert.ToSingle(rotInputs[0].text, cul);
 
             // Display rounds to whole degrees, but the stored value is unrounded.
-            rotInputs[0].text = x.ToString("F0");
-            targetRotation.x = x;
+            rotInputs[0].text = parsed.ToString("F0");
+            targetRotation.x = parsed;
 
             rotInputs[1].text = rotInputs[1].text.Replace(',', provider.NumberDecimalSeparator[0]);
             rotInputs[1].text = rotInputs[1].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            x = Convert.ToSingle(rotInputs[1].text, cul);
+            parsed = Convert.ToSingle(rotInputs[1].text, cul);
 
-            rotInputs[1].text = x.ToString("F0");
-            targetRotation.y = x;
+            rotInputs[1].text = parsed.ToString("F0");
+            targetRotation.y = parsed;
 
             rotInputs[2].text = rotInputs[2].text.Replace(',', provider.NumberDecimalSeparator[0]);
             rotInputs[2].text = rotInputs[2].text.Replace('.', provider.NumberDecimalSeparator[0]);
 
-            x = Convert.ToSingle(rotInputs[2].text, cul);
+            parsed = Convert.ToSingle(rotInputs[2].text, cul);
 
-            rotInputs[2].text = x.ToString("F0");
-            targetRotation.z = x;
+            rotInputs[2].text = parsed.ToString("F0");
+            targetRotation.z = parsed;
         }
         catch (Exception)
         {
