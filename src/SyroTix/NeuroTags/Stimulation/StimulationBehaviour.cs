@@ -17,7 +17,7 @@ namespace SyroTix.NeuroTags.Stimulation
             Custom
         }
         
-        /** Names of the shader(s) that you want to statify */
+        /** Names of the shader(s) whose materials the stimulation drives */
         public static string[] shadersNames = new string[]
         {
             "SyroTix/Stimulation",
