@@ -803,7 +803,7 @@ namespace SyroTix.Core
                 return true;
             }
 
-            public static bool FreeTargets(uint[] TargetsId,
+            public static bool FreeTargets(uint[] targetIDs,
                                            Target.TargetRequestCompleteHandler onComplete = null)
             {
 
@@ -815,10 +815,10 @@ namespace SyroTix.Core
                 try
                 {
                     Target.TargetRequestCompleteHandler onCompleteLocal = null;
-                    var targetsCount = TargetsId.Length;
+                    var targetsCount = targetIDs.Length;
                     // The element size comes from the first entry, so an empty array throws here,
                     // and the catch below returns false.
-                    var ptr = Marshal.AllocHGlobal(targetsCount * Marshal.SizeOf(TargetsId[0].GetType()));
+                    var ptr = Marshal.AllocHGlobal(targetsCount * Marshal.SizeOf(targetIDs[0].GetType()));
 
                     // copy managed 32-bit integer array to unmanaged buffer
                     try
@@ -827,7 +827,7 @@ namespace SyroTix.Core
                         // freed before returning.
                         for (var i = 0; i < targetsCount; i++)
                         {
-                            Marshal.WriteInt32(ptr, i * 4, (int) TargetsId[i]);
+                            Marshal.WriteInt32(ptr, i * 4, (int) targetIDs[i]);
                         }
                     }
                     catch (Exception)
@@ -852,7 +852,7 @@ namespace SyroTix.Core
                                                   }));
                         }
 
-                        Unmanaged.FreeTargets(TargetsId, (uint) TargetsId.Length, onCompleteLocal);
+                        Unmanaged.FreeTargets(targetIDs, (uint) targetIDs.Length, onCompleteLocal);
                         // free the allocated memory
                         Marshal.FreeHGlobal(ptr);
                     })))

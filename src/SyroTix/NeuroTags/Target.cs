@@ -33,9 +33,9 @@ namespace SyroTix.NeuroTags
         {
             return Core.Worker.MainThread.RequestTargets(additionalTargets, onComplete, onAvailable);
         }
-        public static bool RequestFree(uint[] Targets, TargetRequestCompleteHandler onComplete = null)
+        public static bool RequestFree(uint[] targetIDs, TargetRequestCompleteHandler onComplete = null)
         {
-            return Core.Worker.MainThread.FreeTargets(Targets, onComplete);
+            return Core.Worker.MainThread.FreeTargets(targetIDs, onComplete);
         }
 
         public override string ToString()
